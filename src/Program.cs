@@ -16,6 +16,7 @@ namespace RTAgentDeepListings
         static List<String> preexisted = new List<string>();
         static void Main(string[] args)
         {
+            if (args.Length > 0) AgentFilesDir = args[0];
             // All three output folders must already exist, or GetFiles throws. The names are
             // collected once, so files written during this run are not seen as already filed.
             preexisted.AddRange(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory + "\\ready\\").Select(p => Path.GetFileName(p)));
