@@ -129,9 +129,9 @@ namespace RTAgentDeepListings
                     }
                     catch (Exception)
                     {
-                        // Retries with the "700" text in the URL replaced by "50". A second
+                        // Retries with the page size in the URL set to 50. A second
                         // failure is not caught and ends the run.
-                        page = new WebClient().DownloadString(url.Replace("700", "50"));
+                        page = new WebClient().DownloadString(url.Replace("pagesize%3D700", "pagesize%3D50"));
                     }
 
 

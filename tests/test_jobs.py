@@ -39,7 +39,7 @@ NumberOfListings: 1
 def prog(tmp_path):
     """The built program in a folder of its own, and a pages folder with an older and a newer page."""
     exe = tmp_path / "exe"
-    shutil.copytree(ROOT / "bin" / "Debug" / "net48", exe)
+    shutil.copytree(ROOT / "bin" / "Debug" / "net48", exe, ignore=shutil.ignore_patterns("ready", "nolistings", "noid"))
     for name in ("ready", "nolistings", "noid"):
         (exe / name).mkdir()
     pages = tmp_path / "pages"
@@ -74,7 +74,7 @@ def prog(tmp_path):
 def test_run_files_each_agent_and_moves_the_older_page(prog):
     exe, pages, run = prog
     assert run().returncode == 0
-    assert (exe / "ready" / "123456.txt").read_text() == AGENT_WITH_LISTINGS
+    assert (exe / "ready" / "170012.txt").read_text() == AGENT_WITH_LISTINGS
     assert (exe / "nolistings" / "234567.txt").read_text() == AGENT_WITHOUT_LISTINGS
     assert (exe / "noid" / "100200302.txt").read_text() == AGENT_WITHOUT_ID
     assert sorted(p.name for p in pages.iterdir()) == ["done", "newer.txt"]
@@ -84,7 +84,7 @@ def test_run_files_each_agent_and_moves_the_older_page(prog):
 def test_second_run_skips_agents_already_filed(prog):
     exe, pages, run = prog
     assert run().returncode == 0
-    filed = [exe / "ready" / "123456.txt", exe / "nolistings" / "234567.txt", exe / "noid" / "100200302.txt"]
+    filed = [exe / "ready" / "170012.txt", exe / "nolistings" / "234567.txt", exe / "noid" / "100200302.txt"]
     for f in filed:
         f.write_text("filed before")
     (pages / "done" / "page.txt").rename(pages / "page.txt")
@@ -96,9 +96,10 @@ def test_second_run_skips_agents_already_filed(prog):
 
 
 def test_refused_large_page_is_fetched_again_at_size_50(prog):
+    # The site id 170012 holds "700": the retry must change the page size alone, not the agent id.
     exe, pages, run = prog
     assert run(max_pagesize=50).returncode == 0
-    assert (exe / "ready" / "123456.txt").read_text() == AGENT_WITH_LISTINGS
+    assert (exe / "ready" / "170012.txt").read_text() == AGENT_WITH_LISTINGS
 
 
 def test_failed_retry_ends_the_run_and_leaves_the_page(prog):
