@@ -39,8 +39,9 @@ NumberOfListings: 1
 def prog(tmp_path):
     """The built program in a folder of its own, and a pages folder with an older and a newer page."""
     exe = tmp_path / "exe"
-    shutil.copytree(ROOT / "bin" / "Debug" / "net48", exe, ignore=shutil.ignore_patterns("ready", "nolistings", "noid"))
-    for name in ("ready", "nolistings", "noid"):
+    outputs = ("ready", "nolistings", "noid")
+    shutil.copytree(ROOT / "bin" / "Debug" / "net48", exe, ignore=shutil.ignore_patterns(*outputs))
+    for name in outputs:
         (exe / name).mkdir()
     pages = tmp_path / "pages"
     (pages / "done").mkdir(parents=True)
