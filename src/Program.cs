@@ -54,12 +54,11 @@ namespace RTAgentDeepListings
 
                     foreach (var it in searchRecord.Values<Object>())
                     {
-                        var val = it;
-                        switch (val.GetType().ToString())
+                        switch (it.GetType().ToString())
                         {
                             case "Newtonsoft.Json.Linq.JProperty":
-                                var prop = ((Newtonsoft.Json.Linq.JProperty)val).Name;
-                                var value = ((Newtonsoft.Json.Linq.JProperty)val).Value.ToString();
+                                var prop = ((Newtonsoft.Json.Linq.JProperty)it).Name;
+                                var value = ((Newtonsoft.Json.Linq.JProperty)it).Value.ToString();
                                 dic.Add(prop, value);
                                 // Line breaks are turned into <br/> so each field stays on one
                                 // line of the output file.
@@ -114,7 +113,6 @@ namespace RTAgentDeepListings
 
 
                     var pg = 1;
-                    var pgsize = 1;
                     Console.WriteLine("... " + nrdsId);
                     var baseurl = "http://www.realtor.com/handlers/resources.ashx?MetaKey=LDPAgents&debug=1&WidgetList=%5B%7B%22ID%22%3A+%22oldSRP%22%2C+%22Param%22%3A+%22ajax%3D0%26listingTypeDefault1%3Dsingle-family-home%26listingTypeDefault2%3Dcondo-townhome-row-home-co-op%26listingTypeDefault3%3Dmfd-mobile-home%26NstatusDefault%3Dfor%20sold%252Crent%26sortbyDefault%3D2%26OmnitureUpdate%3D1%26geo_server%3Dgeo.svc.move.com%26showCustoimzeIndicator%3D1%26srpFadeOutRate%3D0.5%26DefaultTab%3DAgentOverviewTab%26DataAdapterKey%3Ddat%26ArgAdapterKey%3DargSRP%26listingType%3Dcondo-townhome-row-home-co-op%257Csingle-family%257Cmfd-mobile%2Bhome%257Cland%257Cfarms-ranches%257Cmulti-family%2Bhome%26WidgetRelative%3D%252FoldSRP%22%2C+%22Widget%22%3A+%22oldSRP%22%2C+%22WidgetRelative%22%3A+%22%2FoldSRP%22%2C+%22ctxt%22%3A+%22%22%2C+%22extraLoad%22%3A+null%7D%5D&PageData=baseurl%3D%252Frealestateagents%26suffix%3D%26realtorType%3DAgent%26agentId%3D@@@agent_id@@@%26nrdsId%3D4444%26seo_agent%3DJJ%2BJJ%26SocialBiosTurnOn%3DOff%26agentSocialBios%3Dfalse%26full_address%3D871%2BCC%2BCC%2B%2BCC%2BAA%2B00000%26zip%3D%2B00000%26MetaKey%3DLDPAgents%26seo_loc%3DLDP%26seo_type%3DFAR%26city%3D%26state%3DAA%26statename%3DAA%26stateabrv%3DAA%26PageH1%3DJj%2B%2BAgent%26baseHost%3D%26mapConstructor%3Dvemap%26V7HFT%3Dfalse%26ipSniffPopup%3DFalse%26_rdcLibUrl%3Dhttp%253A%252F%252Fstatic.move.com%252Flib%252Frdc%252F6.1.20%252F%26svertical%3Drdc&Input=CurrentTab%3DAgentListingsTab%26pagesize%3D700%26pg%3D@@@pg@@@&paramCookie=%5B%5D&format=jsonp";
 
@@ -158,12 +156,11 @@ namespace RTAgentDeepListings
                             // properties are kept.
                             foreach (var it in (IEnumerable<Object>)listing.Value)
                             {
-                                var val = it;
-                                switch (val.GetType().ToString())
+                                switch (it.GetType().ToString())
                                 {
                                     case "Newtonsoft.Json.Linq.JProperty":
-                                        var prop = ((Newtonsoft.Json.Linq.JProperty)val).Name;
-                                        var value = ((Newtonsoft.Json.Linq.JProperty)val).Value.ToString();
+                                        var prop = ((Newtonsoft.Json.Linq.JProperty)it).Name;
+                                        var value = ((Newtonsoft.Json.Linq.JProperty)it).Value.ToString();
                                         dic2.Add(prop, value);
                                         file.AppendLine(prop + ": " + value.Replace("\r\n", "<br/>"));
                                         break;
