@@ -57,8 +57,8 @@ namespace RTAgentDeepListings
                         switch (it.GetType().ToString())
                         {
                             case "Newtonsoft.Json.Linq.JProperty":
-                                var prop = ((Newtonsoft.Json.Linq.JProperty)it).Name;
-                                var value = ((Newtonsoft.Json.Linq.JProperty)it).Value.ToString();
+                                var prop = ((JProperty)it).Name;
+                                var value = ((JProperty)it).Value.ToString();
                                 dic.Add(prop, value);
                                 // Line breaks are turned into <br/> so each field stays on one
                                 // line of the output file.
@@ -159,8 +159,8 @@ namespace RTAgentDeepListings
                                 switch (it.GetType().ToString())
                                 {
                                     case "Newtonsoft.Json.Linq.JProperty":
-                                        var prop = ((Newtonsoft.Json.Linq.JProperty)it).Name;
-                                        var value = ((Newtonsoft.Json.Linq.JProperty)it).Value.ToString();
+                                        var prop = ((JProperty)it).Name;
+                                        var value = ((JProperty)it).Value.ToString();
                                         dic2.Add(prop, value);
                                         file.AppendLine(prop + ": " + value.Replace("\r\n", "<br/>"));
                                         break;
